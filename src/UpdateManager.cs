@@ -138,7 +138,7 @@ namespace Dratavo.UpdaterCore
 				{
 					if (!File.Exists (_logPath))
 					{
-						File.CreateText (_logPath);
+						File.CreateText (_logPath).Close ();
 					} 
 
 					using (StreamWriter sw = File.AppendText (_logPath)) {
@@ -1103,7 +1103,7 @@ namespace Dratavo.UpdaterCore
 
 				foreach (var localFile in localFiles)
 				{
-					string relativePath = localFile.FullName.ToLowerInvariant ().Replace (currentWorkingDirectory.ToLowerInvariant () + "\\", string.Empty);
+					string relativePath = localFile.FullName.ToLowerInvariant ().Replace (currentWorkingDirectory.ToLowerInvariant () + Path.DirectorySeparatorChar, string.Empty);
 
 					if (!update.Files.Any (p => p.Name.ToLowerInvariant () == relativePath))
 					{

@@ -1,0 +1,8 @@
+namespace Dratavo.UpdaterCore
+{
+	public enum InstallStatus
+	{
+		Error,
+		Successful
+	}
+}

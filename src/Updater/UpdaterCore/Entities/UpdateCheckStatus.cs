@@ -1,0 +1,9 @@
+namespace Dratavo.UpdaterCore
+{
+	public enum UpdateCheckStatus
+	{
+		Error,
+		NoUpdate,
+		UpdateAvailable
+	}
+}
