@@ -81,9 +81,10 @@ namespace Dratavo.UpdaterCore.Example
 			foreach (FileInfo file in new DirectoryInfo(source).GetFiles("*", SearchOption.AllDirectories))
 			{
 				string name = file.FullName.Substring(source.Length);
-				update.Files.Add(new AppUpdateFile { Name = name, Hash = FileHelper.GetFileHash(file.FullName) });
+				string hash = FileHelper.GetFileHash(file.FullName);
+				update.Files.Add(new AppUpdateFile { Name = name, Hash = hash });
 				FileHelper.CopyFile(file, deploy, name);
-				Console.WriteLine("{0} {1}", update.Files[update.Files.Count - 1].Hash, name);
+				Console.WriteLine("{0} {1}", hash, name);
 			}
 			update.Serialize(Path.Combine(deploy, "Update.xml"));
 
