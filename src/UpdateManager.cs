@@ -1105,7 +1105,7 @@ namespace Dratavo.UpdaterCore
 				{
 					string relativePath = localFile.FullName.ToLowerInvariant ().Replace (currentWorkingDirectory.ToLowerInvariant () + Path.DirectorySeparatorChar, string.Empty);
 
-					if (!update.Files.Any (p => p.Name.ToLowerInvariant () == relativePath))
+					if (!update.Files.Any (p => p.Name.ToLowerInvariant () == relativePath) && localFile.FullName != _logPath)
 					{
 						Log ("Removing obsolete file: " + relativePath);
 						File.Delete (localFile.FullName);

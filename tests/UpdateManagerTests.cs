@@ -108,6 +108,7 @@ namespace Dratavo.UpdaterCore.Tests
 			File.WriteAllText(Path.Combine(app, "changed.txt"), "old");
 			File.WriteAllText(Path.Combine(app, "same.txt"), "same");
 			File.WriteAllText(Path.Combine(app, "obsolete.txt"), "old");
+			Manager.Log("before the install");
 			_server.Publish("1.1.0.0", ReleaseTypes.Release, "changed.txt", "new", "missing.txt", "added", "same.txt", "same");
 
 			UpdateCompleteEventArgs completed = Completed(() => Check(ReleaseTypes.Release, ReleaseTypes.Release, false));
@@ -117,6 +118,7 @@ namespace Dratavo.UpdaterCore.Tests
 			Assert.Equal("added", File.ReadAllText(Path.Combine(app, "missing.txt")));
 			Assert.Equal("same", File.ReadAllText(Path.Combine(app, "same.txt")));
 			Assert.False(File.Exists(Path.Combine(app, "obsolete.txt")));
+			Assert.Contains("before the install", File.ReadAllText(Path.Combine(app, "Updater.log")));
 		}
 
 		[Fact]
