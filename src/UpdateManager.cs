@@ -1416,7 +1416,7 @@ namespace Dratavo.UpdaterCore
 				return new Version(0,0,0,0);
 			}
 
-			Dictionary<string, object>data = (Dictionary<string, object>)Dratavo.UpdateCore.Plist.readPlist (contentsPath);
+			Dictionary<string, object> data = Dratavo.UpdateCore.Plist.readPlist (contentsPath);
 
 			string version = data ["CFBundleShortVersionString"].ToString();
 			return new Version (version);

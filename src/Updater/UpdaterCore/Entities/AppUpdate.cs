@@ -34,9 +34,7 @@ namespace Dratavo.UpdaterCore
 				if (CurrentVersion == null)
 					return null;
 
-				Version v = null;
-				v = new Version(CurrentVersion);
-				return v;
+				return new Version(CurrentVersion);
 			}
 		}
 
