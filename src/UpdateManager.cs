@@ -292,16 +292,16 @@ namespace Dratavo.UpdaterCore
 				// special case: user switched from beta to release
 				// we want to downgrade them to the most recent version which is less than or equal to their current version.
 				Log ("[DetermineBestVersion] The preferred release type '" + preferredReleaseType + "' is less than the installed release type '" + installedReleaseType + "'.");
-				var run = supportedVersions.OrderByDescending (p => p.Version).FirstOrDefault ();
-				if (run != null)
+				var downgradeVersion = supportedVersions.OrderByDescending (p => p.Version).FirstOrDefault ();
+				if (downgradeVersion != null)
 				{
-					Log ("[DetermineBestVersion] Found downgrade version '" + run.VersionString + "' with release type '" + run.ReleaseType + "'");
+					Log ("[DetermineBestVersion] Found downgrade version '" + downgradeVersion.VersionString + "' with release type '" + downgradeVersion.ReleaseType + "'");
 				}
 				else
 				{
 					Log ("[DetermineBestVersion] Unable to find downgrade version!");
 				}
-				return run;
+				return downgradeVersion;
 			}
 			else
 			{
@@ -490,11 +490,11 @@ namespace Dratavo.UpdaterCore
 
 			Log ((isIntegrityCheck ? "[IntegrityCheck]" : "[GetAppUpdate]") + " Getting application version manifest from: " + appUpdateLocation);
 
-			int sleepTimeout = isIntegrityCheck ? 5 : 10;
+			int timeoutSeconds = isIntegrityCheck ? 5 : 10;
 
 			try
 			{
-				using (var client = new WebClientWithTimeout (sleepTimeout))
+				using (var client = new WebClientWithTimeout (timeoutSeconds))
 				{
 					appUpdateXMLData = client.DownloadData (appUpdateLocation);
 				}
