@@ -72,12 +72,12 @@ namespace Dratavo.UpdaterCore
 		/// <param name="filename"></param>
 		public static void CopyFile(FileInfo file, string destination, string filename)
 		{
-			string folder = Path.Combine(destination, filename + ".zip");
-			string directory = Path.GetDirectoryName(folder);
+			string zipFilePath = Path.Combine(destination, filename + ".zip");
+			string directory = Path.GetDirectoryName(zipFilePath);
 			if (!Directory.Exists(directory))
 				Directory.CreateDirectory(directory);
 
-			FileStream fileStream = File.Create(Path.Combine(destination, filename + ".zip"));
+			FileStream fileStream = File.Create(zipFilePath);
 			ZipOutputStream os = new ZipOutputStream(fileStream);
 
 			os.SetLevel(4);
