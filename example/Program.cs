@@ -5,7 +5,7 @@ using System.IO;
 namespace Dratavo.UpdaterCore.Example
 {
 	/// <summary>
-	/// Does a caller's part of each job of the library: publishes a folder for the update server, checks and installs.
+	/// Calls the library the way a client does: publishes a folder for the update server, checks and installs.
 	/// </summary>
 	public static class Program
 	{
